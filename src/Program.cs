@@ -249,9 +249,9 @@ namespace Alrito {
                 MessageBox.Show("관제 화면을 시작하지 못했습니다.\n\n" + e.Message,
                     Program.Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 ExitCode = 1;
-                // The constructor is still running here; ExitThreadCore ends the context so
-                // Application.Run returns with ExitCode 1.
-                ExitThreadCore();
+                // The constructor is still running here, so the exit is posted: it runs once
+                // Application.Run has attached to the context, which then returns with ExitCode 1.
+                ui.BeginInvoke((MethodInvoker) ExitThreadCore);
                 return;
             }
             child.BeginOutputReadLine();
