@@ -40,9 +40,8 @@ namespace Alrito {
         // Mono posts a context's quit to the first UI thread of the process, so every message loop
         // runs on this one STA thread.
         static readonly BlockingCollection<Action> Work = new BlockingCollection<Action>();
-        static readonly Thread Ui = StartUi();
 
-        static Thread StartUi() {
+        static LauncherTests() {
             Thread t = new Thread(() => {
                 foreach (Action a in Work.GetConsumingEnumerable()) {
                     a();
@@ -51,7 +50,6 @@ namespace Alrito {
             t.SetApartmentState(ApartmentState.STA);
             t.IsBackground = true;
             t.Start();
-            return t;
         }
 
         // Runs body on the UI thread, whose message loop closes every form and counts the dialogs.
