@@ -165,7 +165,7 @@ namespace Alrito {
 
             icon = new NotifyIcon();
             icon.Icon = LoadIcon();
-            icon.Text = "alrito 카톡 관제";
+            icon.Text = Program.Title;
             icon.ContextMenuStrip = menu;
             icon.MouseClick += (sender, e) => {
                 if (e.Button == MouseButtons.Left) {
